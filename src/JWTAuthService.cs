@@ -3,7 +3,6 @@ using System.Security.Claims;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.Extensions.Logging;
-using ServerEngine.Common.Interfaces;
 using ServerEngine.Common.Util;
 
 namespace ServerEngine.Auth;

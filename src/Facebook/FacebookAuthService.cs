@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ServerEngine.Common.Interfaces;
 
 namespace ServerEngine.Auth.Facebook;
 
@@ -14,7 +13,7 @@ namespace ServerEngine.Auth.Facebook;
 /// Hosted service that refreshes Facebook's OpenID issuer and signing keys every 20 seconds once
 /// initialized.
 /// </summary>
-public sealed class FacebookAuthService : BackgroundService
+public sealed class FacebookAuthService : BackgroundService, IFacebookAuthService
 {
 	private readonly ILogger<FacebookAuthService> _logger;
 	private readonly HttpClient _httpClient;

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using ServerEngine.Common.Interfaces;
 
 namespace ServerEngine.Auth.Google;
 
