@@ -29,7 +29,7 @@ namespace ServerEngine.Auth.Apple
         #endregion
 
         #region public
-        public const string APPLE_ID_JWKS = "https://appleid.apple.com/auth/keys";
+        public static string APPLE_ID_JWKS = "https://appleid.apple.com/auth/keys";
         public const string APPLE_ID_ISS = "https://appleid.apple.com";
         #endregion
 

@@ -25,7 +25,8 @@ public sealed class FacebookAuthService : BackgroundService, IFacebookAuthServic
 
 	private FacebookOpenIdConfiguration _facebookOpenIdConfiguration { get; set; }
 
-	private const string FACEBOOK_OPENID_CONFIGURATION = "https://www.facebook.com/.well-known/openid-configuration";
+	public static string FACEBOOK_OPENID_CONFIGURATION = "https://www.facebook.com/.well-known/openid-configuration";
+	public static string FACEBOOK_GRAPH_API = "https://graph.facebook.com";
 
 	private string _appId { get; set; }
 	private string _secretCode { get; set; }
@@ -45,7 +46,7 @@ public sealed class FacebookAuthService : BackgroundService, IFacebookAuthServic
 			Timeout = TimeSpan.FromSeconds(30),
 		};
 
-		_httpClient.BaseAddress = new Uri("https://graph.facebook.com");
+		_httpClient.BaseAddress = new Uri(FACEBOOK_GRAPH_API);
 		_jwtDecoder = new JWTDecoder(loggerFactory.CreateLogger<JWTDecoder>());
 		
 		// Blocks the constructor on a network call; a failed fetch leaves the config null, and

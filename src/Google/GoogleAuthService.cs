@@ -14,7 +14,7 @@ public sealed class GoogleAuthService: IGoogleAuthService
     
     private readonly List<string> _tokenAuds;
 
-    private const string GoogleApiTokenInfoUrl = "https://www.googleapis.com/oauth2/v3/tokeninfo?id_token={0}";
+    public static string GoogleApiTokenInfoUrl = "https://www.googleapis.com/oauth2/v3/tokeninfo?id_token={0}";
 
     public GoogleAuthService(IServiceProvider serviceProvider)
     {
