@@ -21,8 +21,10 @@ namespace ServerEngine.Auth
 
                 return token.Payload.Sub;
             }
-            catch
+            catch (Exception ex)
             {
+                _logger.LogError($"GetGoogleId - {ex.Message}");
+
                 return null;
             }
         }
@@ -35,8 +37,10 @@ namespace ServerEngine.Auth
 
                 return token.Payload;
             }
-            catch
+            catch (Exception ex)
             {
+                _logger.LogError($"GetPayload - {ex.Message}");
+
                 return null;
             }
         }

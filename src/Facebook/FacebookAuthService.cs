@@ -50,7 +50,7 @@ public sealed class FacebookAuthService : BackgroundService, IFacebookAuthServic
 		_jwtDecoder = new JWTDecoder(loggerFactory.CreateLogger<JWTDecoder>());
 		
 		// Blocks the constructor on a network call; a failed fetch leaves the config null, and
-		// FacebookIdValidate then throws until the loop refreshes it.
+		// FacebookIdValidate then returns null until the loop refreshes it.
 		_facebookOpenIdConfiguration = GetOpenIdConfiguration().GetAwaiter().GetResult();
 	}
 	
@@ -75,8 +75,8 @@ public sealed class FacebookAuthService : BackgroundService, IFacebookAuthServic
 			return null;
 		}
 
-		var validIssuer = _facebookOpenIdConfiguration.issuer;
-		if (!validIssuer.Equals(facebookToken.Issuer))
+		var validIssuer = _facebookOpenIdConfiguration?.issuer;
+		if (validIssuer == null || !validIssuer.Equals(facebookToken.Issuer))
 		{
 			_logger.LogError("FB token issuer not match. " + facebookToken.Issuer);
 			return null;
@@ -167,8 +167,7 @@ public sealed class FacebookAuthService : BackgroundService, IFacebookAuthServic
 	}
 
 	/// <summary>
-	/// Returns null when the download fails or is empty; the caller then stores null, dropping the
-	/// previous keys.
+	/// Returns null when the download fails or is empty; the caller then keeps the previous keys.
 	/// </summary>
 	private async Task<List<JsonWebKey>> GetAuthKeys(string jwksUri)
 	{
@@ -236,27 +235,35 @@ public sealed class FacebookAuthService : BackgroundService, IFacebookAuthServic
 	
 	private async Task<FacebookAuthData> GetDebugToken(string accessToken)
 	{
-		// The access token is app id and secret joined by a vertical bar, so Initialize must run
-		// first.
-		var url = $"debug_token?input_token={accessToken}&access_token={_appId}|{_secretCode}";
-
-		using var response = await _httpClient.GetAsync(url);
-		if (!response.IsSuccessStatusCode)
+		try
 		{
+			// The access token is app id and secret joined by a vertical bar, so Initialize must run
+			// first.
+			var url = $"debug_token?input_token={Uri.EscapeDataString(accessToken)}&access_token={_appId}|{_secretCode}";
+
+			using var response = await _httpClient.GetAsync(url);
+			if (!response.IsSuccessStatusCode)
+			{
+				return null;
+			}
+
+			var result = await response.Content.ReadAsStringAsync();
+			if (result == null)
+			{
+				return null;
+			}
+			
+			var jsonTable = JObject.Parse(result);
+			// A reply with no data field makes json null; the catch below then returns null.
+			var json = jsonTable.SelectToken("data");
+			var facebookAuthData = JsonConvert.DeserializeObject<FacebookAuthData>(json.ToString());
+			return facebookAuthData;
+		}
+		catch (Exception e)
+		{
+			_logger.LogError(e.Message ?? "");
 			return null;
 		}
-
-		var result = await response.Content.ReadAsStringAsync();
-		if (result == null)
-		{
-			return null;
-		}
-		
-		var jsonTable = JObject.Parse(result);
-		// A reply with no data field makes json null and this throws.
-		var json = jsonTable.SelectToken("data");
-		var facebookAuthData = JsonConvert.DeserializeObject<FacebookAuthData>(json.ToString());
-		return facebookAuthData;
 	}
 	
 	protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -274,10 +281,11 @@ public sealed class FacebookAuthService : BackgroundService, IFacebookAuthServic
 			{
 				// Only HttpRequestException is caught here; the fetch methods already turn other
 				// failures into null.
-				_facebookOpenIdConfiguration = await GetOpenIdConfiguration();
-				if(_facebookOpenIdConfiguration != null)
+				var facebookOpenIdConfiguration = await GetOpenIdConfiguration();
+				if(facebookOpenIdConfiguration != null)
 				{
-					_jwksAuthKeys = await GetAuthKeys(_facebookOpenIdConfiguration.jwks_uri);
+					_facebookOpenIdConfiguration = facebookOpenIdConfiguration;
+					_jwksAuthKeys = await GetAuthKeys(_facebookOpenIdConfiguration.jwks_uri) ?? _jwksAuthKeys;
 				}
 			}
 			catch (HttpRequestException e)

@@ -54,8 +54,8 @@ public sealed class GoogleAuthService: IGoogleAuthService
                 Timeout = TimeSpan.FromSeconds(30)
             };
 
-            // The token is put into the query string as given, not escaped.
-            var url = new Uri(string.Format(GoogleApiTokenInfoUrl, providerToken));
+            // The token is escaped, so that it stays one query value.
+            var url = new Uri(string.Format(GoogleApiTokenInfoUrl, Uri.EscapeDataString(providerToken)));
             using var httpResponseMessage = await httpClient.GetAsync(url);
             
             if (httpResponseMessage.StatusCode != System.Net.HttpStatusCode.OK)

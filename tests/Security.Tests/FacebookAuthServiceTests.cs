@@ -23,7 +23,19 @@ public class FacebookAuthServiceTests
 
         Assert.True(await Eventually(() => facebook.FacebookIdValidate(token) != null, 10));
         Assert.Null(facebook.FacebookIdValidate(await _stub.SignIn("facebook", "aud=9999&sub=fb-7")));
-        await host.StopAsync();
+
+        // A failed fetch on the loop's next pass keeps the configuration and keys it had.
+        var configuration = FacebookAuthService.FACEBOOK_OPENID_CONFIGURATION;
+        FacebookAuthService.FACEBOOK_OPENID_CONFIGURATION = $"{_stub.Url}/missing";
+        try
+        {
+            Assert.False(await Eventually(() => facebook.FacebookIdValidate(token) == null, 25));
+        }
+        finally
+        {
+            FacebookAuthService.FACEBOOK_OPENID_CONFIGURATION = configuration;
+            await host.StopAsync();
+        }
     }
 
     [Fact]
@@ -45,5 +57,27 @@ public class FacebookAuthServiceTests
 
         Assert.Null(facebook.ValidateToken(await _stub.SignIn("facebook", $"aud={FacebookAppId}&sub=fb-7&minutes=-10")));
         Assert.Null(wrongSecret.ValidateToken(await _stub.SignIn("facebook", $"aud={FacebookAppId}&sub=fb-7")));
+    }
+
+    [Fact]
+    public async Task UnreachableProviderGivesNull()
+    {
+        var token = await _stub.SignIn("facebook", $"aud={FacebookAppId}&sub=fb-7");
+        var (configuration, graph) = (FacebookAuthService.FACEBOOK_OPENID_CONFIGURATION, FacebookAuthService.FACEBOOK_GRAPH_API);
+        FacebookAuthService.FACEBOOK_OPENID_CONFIGURATION = "http://127.0.0.1:1/.well-known/openid-configuration";
+        FacebookAuthService.FACEBOOK_GRAPH_API = "http://127.0.0.1:1";
+        FacebookAuthService facebook;
+        try
+        {
+            facebook = Create<FacebookAuthService>();
+        }
+        finally
+        {
+            (FacebookAuthService.FACEBOOK_OPENID_CONFIGURATION, FacebookAuthService.FACEBOOK_GRAPH_API) = (configuration, graph);
+        }
+        facebook.Initialize(FacebookAppId, FacebookSecret);
+
+        Assert.Null(facebook.ValidateToken(token));
+        Assert.Null(facebook.FacebookIdValidate(token));
     }
 }
