@@ -65,7 +65,7 @@ namespace ServerEngine.Auth.Apple
             // whatever the outcome of this first fetch.
             _isInitialized = true;
 
-            GetAuds().GetAwaiter().GetResult();
+            FetchAuthKeys().GetAwaiter().GetResult();
             _logger.LogInformation($"::: AppleAuthService Initialized. AppleBundleId:{appleBundleId}");
         }
 
@@ -137,7 +137,7 @@ namespace ServerEngine.Auth.Apple
             return token;
         }
 
-        private async Task GetAuds()
+        private async Task FetchAuthKeys()
         {
             try
             {

@@ -83,13 +83,13 @@ public sealed class FacebookAuthService : BackgroundService, IFacebookAuthServic
 		}
 
 		// Only the first aud claim is compared to the app id.
-		var audi = facebookToken.Claims.Where(d => d.Type == "aud").FirstOrDefault();
-		if (audi == null)
+		var audClaim = facebookToken.Claims.Where(d => d.Type == "aud").FirstOrDefault();
+		if (audClaim == null)
 		{
 			_logger.LogError("FB claim aud is null.");
 			return null;
 		}
-		var fromAppId = audi.Value;
+		var fromAppId = audClaim.Value;
 		
 		if (!_appId.Equals(fromAppId))
 		{
