@@ -133,9 +133,7 @@ public class JWTAuthService : IAuthService
 
         var handler = new JwtSecurityTokenHandler();
         var token = handler.CreateToken(tokenDescriptor);
-        var tokenString = handler.WriteToken(token);
-
-        return tokenString;
+        return handler.WriteToken(token);
     }
 
     /// <summary>
@@ -178,8 +176,7 @@ public class JWTAuthService : IAuthService
         
         try
         {
-            var principal = tokenHandler.ValidateToken(token, tokenValidationParameters, out _);
-            return principal;
+            return tokenHandler.ValidateToken(token, tokenValidationParameters, out _);
         }
         catch (Exception e)
         {

@@ -49,9 +49,7 @@ namespace ServerEngine.Auth
         {
             try
             {
-                var token = new JwtSecurityToken(tokenString);
-
-                return token;
+                return new JwtSecurityToken(tokenString);
             }
             catch (Exception ex)
             {

@@ -146,8 +146,7 @@ public sealed class FacebookAuthService : BackgroundService, IFacebookAuthServic
 				return null;
 			}
 
-			var facebookOpenIdConfiguration = JsonConvert.DeserializeObject<FacebookOpenIdConfiguration>(result);
-			return facebookOpenIdConfiguration;
+			return JsonConvert.DeserializeObject<FacebookOpenIdConfiguration>(result);
 		}
 		catch(TaskCanceledException e)
 		{
@@ -191,10 +190,7 @@ public sealed class FacebookAuthService : BackgroundService, IFacebookAuthServic
 				return null;
 			}
 			
-			var txt = System.Text.Encoding.Default.GetString(rawData);
-			var jsonWebKeySet =  new JsonWebKeySet(txt);
-				
-			return jsonWebKeySet.Keys.ToList();
+			return new JsonWebKeySet(Encoding.Default.GetString(rawData)).Keys.ToList();
 		}
 		catch(TaskCanceledException e)
 		{
@@ -256,8 +252,7 @@ public sealed class FacebookAuthService : BackgroundService, IFacebookAuthServic
 			var jsonTable = JObject.Parse(result);
 			// A reply with no data field makes json null; the catch below then returns null.
 			var json = jsonTable.SelectToken("data");
-			var facebookAuthData = JsonConvert.DeserializeObject<FacebookAuthData>(json.ToString());
-			return facebookAuthData;
+			return JsonConvert.DeserializeObject<FacebookAuthData>(json.ToString());
 		}
 		catch (Exception e)
 		{

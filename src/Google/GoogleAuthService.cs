@@ -75,7 +75,7 @@ public sealed class GoogleAuthService: IGoogleAuthService
                 return null;
             }
 
-            var accountInfo = new GoogleAccountInfo()
+            return new GoogleAccountInfo()
             {
                 Email = apiTokenInfo.email,
                 FirstName = apiTokenInfo.given_name,
@@ -83,8 +83,6 @@ public sealed class GoogleAuthService: IGoogleAuthService
                 Name = apiTokenInfo.name,
                 GoogleUserId = apiTokenInfo.sub,
             };
-            
-            return accountInfo;
         }
         catch(TaskCanceledException e)
         {
